@@ -1,0 +1,51 @@
+using System.Net;
+using System.Net.Http;
+using System.Net.Security;
+
+namespace TalviTec.Belvatec.OAuth2 {
+    /// <exclude/>
+    public class HttpSettings {
+        /// <summary>
+        /// Get or set Proxy.
+        ///</summary>
+        public IWebProxy Proxy {get; set;}
+
+        /// <summary>
+        /// Get or set SSL certicace verification mode.
+        /// false -- Skip verification.
+        /// true -- Perform verification (default).
+        ///</summary>
+        public bool SSLVerify {get; set;} = true;
+
+        /// <summary>
+        /// Get or set HTTP request timeout millisecond.
+        /// -1 -- at unlimited timeout (default).
+        ///</summary>
+        public int Tiemout {get; set;} = -1;
+
+        internal void SSLInitialize() {
+            if (!SSLVerify) {
+                ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+            }
+
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+        }
+
+        internal HttpClient CreateHttpClient() {
+            SSLInitialize();
+
+            if (null != Proxy) {
+                HttpClientHandler handler = new HttpClientHandler();
+                handler.Proxy = Proxy;
+                handler.UseProxy = true;
+
+                HttpClient client = new HttpClient(handler);
+                client.Timeout = System.TimeSpan.FromMilliseconds(Tiemout);
+
+                return client;
+            }
+
+            return new HttpClient() { Timeout = System.TimeSpan.FromMilliseconds(Tiemout) };
+        }
+    }
+}
