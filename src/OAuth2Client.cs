@@ -82,9 +82,6 @@ namespace TalviTec.Belvatec.OAuth2 {
                 
                 condition.Signal();
                 TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, "Notify accepting authz code.");
-                Thread.Sleep(2);
-                
-                condition.Reset();
             }
         }
 
@@ -146,6 +143,7 @@ namespace TalviTec.Belvatec.OAuth2 {
                     }
 
                     TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, string.Format("---> Browser: {0}", url));
+                    condition.Reset();
                     browser.Navigate(url);
                     TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, "Wait accepting authz code...");
                     condition.Wait(canceller);
