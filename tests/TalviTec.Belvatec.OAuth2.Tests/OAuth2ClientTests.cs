@@ -57,7 +57,7 @@ namespace TalviTec.Belvatec.OAuth2.Tests {
             };
             options.Others["extra"] = "value";
 
-            TokenHolder token = await SignIn(options);
+            TokenHolder token = await SignIn(options, canceller);
 
             Dictionary<string, string> query = Parse(authZQuery);
             Assert.Equal("client", query["client_id"]);
@@ -77,16 +77,19 @@ namespace TalviTec.Belvatec.OAuth2.Tests {
         }
 
         [Fact]
-        public async Task SignInRefusesAnotherStateAnErrorAndNoEndpoint() {
+        public async Task SignInRefusesAnotherStateAnErrorNoRedirectAndNoEndpoint() {
             redirectQuery = "code=the-code&state=another";
-            await Assert.ThrowsAsync<BadOAuth2RequestException>(() => SignIn(null));
+            await Assert.ThrowsAsync<BadOAuth2RequestException>(() => SignIn(null, canceller));
 
             redirectQuery = "error=access_denied&state={0}";
-            await Assert.ThrowsAsync<AccessDeniedException>(() => SignIn(null));
+            await Assert.ThrowsAsync<AccessDeniedException>(() => SignIn(null, canceller));
             Assert.Null(tokenBody);
 
+            client.OPSettings.EndpointAuthZ = root + "nowhere";
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => SignIn(null, new CancellationTokenSource(500).Token));
+
             client.OPSettings.EndpointAuthZ = "";
-            await Assert.ThrowsAsync<ArgumentNullException>(() => SignIn(null));
+            await Assert.ThrowsAsync<ArgumentNullException>(() => SignIn(null, canceller));
         }
 
         [Fact]
@@ -127,12 +130,12 @@ namespace TalviTec.Belvatec.OAuth2.Tests {
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => client.RefreshTokenAsync("refresh-0", canceller));
         }
 
-        private async Task<TokenHolder> SignIn(OAuth2RequestOptions options) {
+        private async Task<TokenHolder> SignIn(OAuth2RequestOptions options, CancellationToken token) {
             // No message loop runs here to take the continuations that a WinForms context would be posted.
             WindowsFormsSynchronizationContext.AutoInstall = false;
             using (WebBrowser browser = new WebBrowser()) {
                 browser.DocumentCompleted += client.AuthZCodeReceived;
-                return await client.AcquireTokenAsync(browser, canceller, options);
+                return await client.AcquireTokenAsync(browser, token, options);
             }
         }
 
