@@ -18,7 +18,7 @@ namespace TalviTec.Belvatec.OAuth2.Utils {
         }
 
         private static void Write(string level, object sender, string message) {
-            Trace.WriteLine(string.Format("[{0}] {1}: {2}", level, null == sender ? null : sender.GetType().Name, message));
+            Trace.WriteLine(string.Format("[{0}] {1}: {2}", level, sender.GetType().Name, message));
         }
     }
 }
