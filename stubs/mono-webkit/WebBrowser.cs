@@ -60,7 +60,7 @@ namespace Mono.WebKit {
         public void Render(string html, string uri, string contentType) { throw new NotSupportedException(); }
 
         public void Go(string url) {
-            new Thread(() => Load(url)) { IsBackground = true }.Start();
+            new Thread(() => Open(url)) { IsBackground = true }.Start();
         }
 
         public void Go(string url, LoadFlags flags) { Go(url); }
@@ -73,7 +73,7 @@ namespace Mono.WebKit {
         public void Reload(ReloadOption option) { throw new NotSupportedException(); }
         public void Stop() { }
 
-        private void Load(string next) {
+        private void Open(string next) {
             string current;
 
             do {
