@@ -23,19 +23,19 @@ namespace TalviTec.Belvatec.OAuth2 {
         ///</summary>
         public int Tiemout {get; set;} = -1;
 
-        internal void SSLInitialize() {
+        internal void SSLInitialize(HttpClientHandler handler) {
             if (!SSLVerify) {
-                ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+                handler.ServerCertificateCustomValidationCallback = (message, certificate, chain, errors) => true;
             }
 
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
         }
 
         internal HttpClient CreateHttpClient() {
-            SSLInitialize();
+            HttpClientHandler handler = new HttpClientHandler();
+            SSLInitialize(handler);
 
             if (null != Proxy) {
-                HttpClientHandler handler = new HttpClientHandler();
                 handler.Proxy = Proxy;
                 handler.UseProxy = true;
 
@@ -45,7 +45,7 @@ namespace TalviTec.Belvatec.OAuth2 {
                 return client;
             }
 
-            return new HttpClient() { Timeout = System.TimeSpan.FromMilliseconds(Tiemout) };
+            return new HttpClient(handler) { Timeout = System.TimeSpan.FromMilliseconds(Tiemout) };
         }
     }
 }

@@ -80,7 +80,9 @@ namespace TalviTec.Belvatec.OAuth2 {
             if (args.Url.Scheme == redirectURI.Scheme && args.Url.Host == redirectURI.Host && args.Url.AbsolutePath == redirectURI.AbsolutePath) {
                 TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, string.Format("<--- Browser: {0}", args.Url.GetLeftPart(UriPartial.Path)));
                 
-                condition.Signal();
+                if (!condition.IsSet) {
+                    condition.Signal();
+                }
                 TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, "Notify accepting authz code.");
             }
         }
@@ -144,12 +146,12 @@ namespace TalviTec.Belvatec.OAuth2 {
 
                     TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, string.Format("---> Browser: {0}", url));
                     condition.Reset();
-                    browser.Navigate(url);
+                    browser.Invoke(new Action(() => browser.Navigate(url)));
                     TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, "Wait accepting authz code...");
                     condition.Wait(canceller);
                     TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, "Notified accepting authz code.");
 
-                    return ReceiveAuthZCodeAsync(browser.Url, state, nonce, canceller);
+                    return ReceiveAuthZCodeAsync((Uri)browser.Invoke(new Func<Uri>(() => browser.Url)), state, nonce, canceller);
                 }, canceller);
             } catch (OperationCanceledException oce) {
                 TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, string.Format("{0}: {1}", oce.GetType(), oce.Message));
@@ -246,7 +248,7 @@ namespace TalviTec.Belvatec.OAuth2 {
 
         private async Task<TokenHolder> ReceiveAuthZCodeAsync(Uri redirectUri, string state, string nonce, CancellationToken canceller) {
             TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, string.Format("Received redirect URI: {0}", redirectUri.GetLeftPart(UriPartial.Path)));
-            Dictionary<string, string> parameters = redirectUri.Query.Substring(1).Split('&').Select(fragment => fragment.Split('=')).ToDictionary(pair => pair[0], pair => pair[1]);
+            Dictionary<string, string> parameters = redirectUri.Query.Substring(1).Split('&').Select(fragment => fragment.Split('=')).ToDictionary(pair => WebUtility.UrlDecode(pair[0]), pair => WebUtility.UrlDecode(pair[1]));
 
             if (!parameters.ContainsKey("state")) {
                 throw ThrowOAuth2Exception<BadOAuth2RequestException>(string.Format("Redirect URI doesn't inculde the 'state' parameter. Query string: {0}", redirectUri.Query));
