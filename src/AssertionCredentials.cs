@@ -54,11 +54,11 @@ namespace TalviTec.Belvatec.OAuth2 {
         /// Getting assertion of sending credentials in sending protcol paraemters.
         /// </summary>
         /// <returns>Setting assertion.</returns>
-        public TalviTec.Belvatec.OAuth2.JWT.JWTObject CreateAssertion() {
-            TalviTec.Belvatec.OAuth2.JWT.JWTObject assertion = new TalviTec.Belvatec.OAuth2.JWT.JWTObject();
+        public JWTObject CreateAssertion() {
+            JWTObject assertion = new JWTObject();
             assertion.Claim["sub"] = assertion.Claim["iss"] = Username;
             assertion.Claim["aud"] = Audience;
-            assertion.Claim["exp"] = (System.DateTimeOffset.UtcNow.AddMinutes(10) - new System.DateTimeOffset(1970, 1, 1, 0, 0, 0, System.TimeSpan.Zero)).Ticks / System.TimeSpan.TicksPerSecond;
+            assertion.Claim["exp"] = (DateTimeOffset.UtcNow.AddMinutes(10) - new DateTimeOffset(1970, 1, 1, 0, 0, 0, TimeSpan.Zero)).Ticks / TimeSpan.TicksPerSecond;
             assertion.Sign(Signer);
 
             return assertion;

@@ -78,12 +78,12 @@ namespace TalviTec.Belvatec.OAuth2 {
             Uri redirectURI = OPSettings.RedirectURI;
 
             if (args.Url.Scheme == redirectURI.Scheme && args.Url.Host == redirectURI.Host && args.Url.AbsolutePath == redirectURI.AbsolutePath) {
-                TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, string.Format("<--- Browser: {0}", args.Url.GetLeftPart(UriPartial.Path)));
+                Logger.Info(this, string.Format("<--- Browser: {0}", args.Url.GetLeftPart(UriPartial.Path)));
                 
                 if (!condition.IsSet) {
                     condition.Signal();
                 }
-                TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, "Notify accepting authz code.");
+                Logger.Info(this, "Notify accepting authz code.");
             }
         }
 
@@ -112,7 +112,7 @@ namespace TalviTec.Belvatec.OAuth2 {
         public async Task<TokenHolder> AcquireTokenAsync(WebBrowser browser, CancellationToken canceller,  OAuth2RequestOptions options = null) {
             try {
                 return await Task.Run<TokenHolder>(() => {
-                    TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, "*** Begin AcquireTokenAsync() ***");
+                    Logger.Info(this, "*** Begin AcquireTokenAsync() ***");
 
                     string state = Guid.NewGuid().ToString();
                     string nonce = Guid.NewGuid().ToString();
@@ -144,23 +144,23 @@ namespace TalviTec.Belvatec.OAuth2 {
                         url = string.Format("{0}?{1}", op.EndpointAuthZ, string.Join("&", requestParams.Select(pair => string.Format("{0}={1}", URLEncoder.Encode(pair.Key), URLEncoder.Encode(pair.Value)))));
                     }
 
-                    TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, string.Format("---> Browser: {0}", url));
+                    Logger.Info(this, string.Format("---> Browser: {0}", url));
                     condition.Reset();
                     browser.Invoke(new Action(() => browser.Navigate(url)));
-                    TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, "Wait accepting authz code...");
+                    Logger.Info(this, "Wait accepting authz code...");
                     condition.Wait(canceller);
-                    TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, "Notified accepting authz code.");
+                    Logger.Info(this, "Notified accepting authz code.");
 
                     return ReceiveAuthZCodeAsync((Uri)browser.Invoke(new Func<Uri>(() => browser.Url)), state, nonce, canceller);
                 }, canceller);
             } catch (OperationCanceledException oce) {
-                TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, string.Format("{0}: {1}", oce.GetType(), oce.Message));
+                Logger.Info(this, string.Format("{0}: {1}", oce.GetType(), oce.Message));
                 throw;
             } catch (Exception e) {
-                TalviTec.Belvatec.OAuth2.Utils.Logger.Error(this, string.Format("{0}: {1}", e.GetType(), e.Message));
+                Logger.Error(this, string.Format("{0}: {1}", e.GetType(), e.Message));
                 throw;
             } finally {
-                TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, "*** End AcquireTokenAsync() ***");
+                Logger.Info(this, "*** End AcquireTokenAsync() ***");
             }
         }
         /// <summary>
@@ -192,7 +192,7 @@ namespace TalviTec.Belvatec.OAuth2 {
 
             try {
                 return await Task.Run<TokenHolder>(async () => {
-                    TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, "*** Begin RefreshTokenAsync() ***");
+                    Logger.Info(this, "*** Begin RefreshTokenAsync() ***");
 
                     FormUrlEncodedContent content = null;
                     
@@ -213,12 +213,12 @@ namespace TalviTec.Belvatec.OAuth2 {
                     using (HttpClient client = HttpSettings.CreateHttpClient()) {
                         string endpoint = OPSettings.EndpointToken;
 
-                        TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, string.Format("---> Call endpoint: [POST] {0}", endpoint));
-                        using (HttpResponseMessage message = await client.PostAsync(new System.Uri(endpoint), content, canceller)) {
+                        Logger.Info(this, string.Format("---> Call endpoint: [POST] {0}", endpoint));
+                        using (HttpResponseMessage message = await client.PostAsync(new Uri(endpoint), content, canceller)) {
                             status = message.StatusCode;
                             response = await message.Content.ReadAsStringAsync();
                         }
-                        TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, string.Format("<--- Call endpoint: [POST] ({0}) {1}", status, endpoint));
+                        Logger.Info(this, string.Format("<--- Call endpoint: [POST] ({0}) {1}", status, endpoint));
                     }
 
                     if (status == HttpStatusCode.BadRequest) {
@@ -236,18 +236,18 @@ namespace TalviTec.Belvatec.OAuth2 {
                     return JsonConvert.DeserializeObject<TokenHolder>(response);
                 }, canceller);
             } catch (OperationCanceledException oce) {
-                TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, string.Format("{0}: {1}", oce.GetType(), oce.Message));
+                Logger.Info(this, string.Format("{0}: {1}", oce.GetType(), oce.Message));
                 throw;
             } catch (Exception e) {
-                TalviTec.Belvatec.OAuth2.Utils.Logger.Error(this, string.Format("{0}: {1}", e.GetType(), e.Message));
+                Logger.Error(this, string.Format("{0}: {1}", e.GetType(), e.Message));
                 throw;
             } finally {
-                TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, "*** End RefreshTokenAsync() ***");
+                Logger.Info(this, "*** End RefreshTokenAsync() ***");
             }
         }
 
         private async Task<TokenHolder> ReceiveAuthZCodeAsync(Uri redirectUri, string state, string nonce, CancellationToken canceller) {
-            TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, string.Format("Received redirect URI: {0}", redirectUri.GetLeftPart(UriPartial.Path)));
+            Logger.Info(this, string.Format("Received redirect URI: {0}", redirectUri.GetLeftPart(UriPartial.Path)));
             Dictionary<string, string> parameters = redirectUri.Query.Substring(1).Split('&').Select(fragment => fragment.Split('=')).ToDictionary(pair => WebUtility.UrlDecode(pair[0]), pair => WebUtility.UrlDecode(pair[1]));
 
             if (!parameters.ContainsKey("state")) {
@@ -282,12 +282,12 @@ namespace TalviTec.Belvatec.OAuth2 {
             using (HttpClient client = HttpSettings.CreateHttpClient()) {
                 string endpoint = OPSettings.EndpointToken;
 
-                TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, string.Format("---> Call endpoint: [POST] {0}", endpoint));
-                using (HttpResponseMessage message = await client.PostAsync(new System.Uri(endpoint), content, canceller)) {
+                Logger.Info(this, string.Format("---> Call endpoint: [POST] {0}", endpoint));
+                using (HttpResponseMessage message = await client.PostAsync(new Uri(endpoint), content, canceller)) {
                     status = message.StatusCode;
                     response = await message.Content.ReadAsStringAsync();
                 }
-                TalviTec.Belvatec.OAuth2.Utils.Logger.Info(this, string.Format("<--- Call endpoint: [POST] ({0}) {1}", status, endpoint));
+                Logger.Info(this, string.Format("<--- Call endpoint: [POST] ({0}) {1}", status, endpoint));
             }
 
             if (status == HttpStatusCode.BadRequest) {
