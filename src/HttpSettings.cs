@@ -38,11 +38,6 @@ namespace TalviTec.Belvatec.OAuth2 {
             if (null != Proxy) {
                 handler.Proxy = Proxy;
                 handler.UseProxy = true;
-
-                HttpClient client = new HttpClient(handler);
-                client.Timeout = System.TimeSpan.FromMilliseconds(Tiemout);
-
-                return client;
             }
 
             return new HttpClient(handler) { Timeout = System.TimeSpan.FromMilliseconds(Tiemout) };
