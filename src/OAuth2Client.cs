@@ -222,15 +222,15 @@ namespace TalviTec.Belvatec.OAuth2 {
                     }
 
                     if (status == HttpStatusCode.BadRequest) {
-                        throw ThrowOAuth2Exception(JsonConvert.DeserializeObject<Dictionary<string, string>>(response), string.Format("Sending refresh token responses error. HTTP status: {0}", (int)status));
+                        throw CreateOAuth2Exception(JsonConvert.DeserializeObject<Dictionary<string, string>>(response), string.Format("Sending refresh token responses error. HTTP status: {0}", (int)status));
                     }
 
                     if (status == HttpStatusCode.ProxyAuthenticationRequired) {
-                        throw ThrowOAuth2Exception<ProxyUnauthorizedEception>(string.Format("During sending refresh token, proxy authentication is failed. HTTP status: {0}", (int)status));
+                        throw CreateOAuth2Exception<ProxyUnauthorizedEception>(string.Format("During sending refresh token, proxy authentication is failed. HTTP status: {0}", (int)status));
                     }
 
                     if (300 <= (int)status && (int)status < 600) {
-                        throw ThrowOAuth2Exception<BadOAuth2ResponseException>(string.Format("Sending refresh token responses unexpected result. HTTP status: {0}", (int)status));
+                        throw CreateOAuth2Exception<BadOAuth2ResponseException>(string.Format("Sending refresh token responses unexpected result. HTTP status: {0}", (int)status));
                     }
 
                     return JsonConvert.DeserializeObject<TokenHolder>(response);
@@ -251,15 +251,15 @@ namespace TalviTec.Belvatec.OAuth2 {
             Dictionary<string, string> parameters = redirectUri.Query.Substring(1).Split('&').Select(fragment => fragment.Split('=')).ToDictionary(pair => WebUtility.UrlDecode(pair[0]), pair => WebUtility.UrlDecode(pair[1]));
 
             if (!parameters.ContainsKey("state")) {
-                throw ThrowOAuth2Exception<BadOAuth2RequestException>(string.Format("Redirect URI doesn't inculde the 'state' parameter. Query string: {0}", redirectUri.Query));
+                throw CreateOAuth2Exception<BadOAuth2RequestException>(string.Format("Redirect URI doesn't inculde the 'state' parameter. Query string: {0}", redirectUri.Query));
             }
 
             if (parameters["state"] != state) {
-                throw ThrowOAuth2Exception<BadOAuth2RequestException>(string.Format("The value of the 'state' parameter in Redirect URI is diffeent from sending 'state' value. expected: {0}, actual: {1}", state, parameters["state"]));
+                throw CreateOAuth2Exception<BadOAuth2RequestException>(string.Format("The value of the 'state' parameter in Redirect URI is diffeent from sending 'state' value. expected: {0}, actual: {1}", state, parameters["state"]));
             }
 
             if (parameters.ContainsKey("error")) {
-                throw ThrowOAuth2Exception(parameters, "Authorized request had illegal parameter(s).");
+                throw CreateOAuth2Exception(parameters, "Authorized request had illegal parameter(s).");
             }
 
             FormUrlEncodedContent content = null;
@@ -291,25 +291,25 @@ namespace TalviTec.Belvatec.OAuth2 {
             }
 
             if (status == HttpStatusCode.BadRequest) {
-                throw ThrowOAuth2Exception(JsonConvert.DeserializeObject<Dictionary<string, string>>(response), string.Format("Sending authz code responses error. HTTP status: {0}", (int)status));
+                throw CreateOAuth2Exception(JsonConvert.DeserializeObject<Dictionary<string, string>>(response), string.Format("Sending authz code responses error. HTTP status: {0}", (int)status));
             }
 
             if (status == HttpStatusCode.ProxyAuthenticationRequired) {
-                throw ThrowOAuth2Exception<ProxyUnauthorizedEception>(string.Format("During sending authz code, proxy authentication is failed. HTTP status: {0}", (int)status));
+                throw CreateOAuth2Exception<ProxyUnauthorizedEception>(string.Format("During sending authz code, proxy authentication is failed. HTTP status: {0}", (int)status));
             }
 
             if (400 <= (int)status && (int)status < 600) {
-                throw ThrowOAuth2Exception<BadOAuth2ResponseException>(string.Format("Sending authz code responses unexpected result. HTTP status: {0}", (int)status));
+                throw CreateOAuth2Exception<BadOAuth2ResponseException>(string.Format("Sending authz code responses unexpected result. HTTP status: {0}", (int)status));
             }
 
             return JsonConvert.DeserializeObject<TokenHolder>(response);
         }
 
-        private TEx ThrowOAuth2Exception<TEx>(string message) where TEx : OAuth2Exception {
+        private TEx CreateOAuth2Exception<TEx>(string message) where TEx : OAuth2Exception {
             return typeof(TEx).InvokeMember(null, System.Reflection.BindingFlags.CreateInstance, null, null, new object[] { message }) as TEx;
         }
 
-        private OAuth2Exception ThrowOAuth2Exception(IDictionary<string, string> parameters, string message) {
+        private OAuth2Exception CreateOAuth2Exception(IDictionary<string, string> parameters, string message) {
             return OAuth2Exception.Create(parameters.ContainsKey("error") ? parameters["error"] : null, parameters.ContainsKey("error_description") ? parameters["error_description"] : null, message);
         }
 
